@@ -8,7 +8,7 @@ internal class D1Logic : Logic
 
     public D1Logic(Settings settings, D1Level level) : base(settings, level)
     {
-        graph = new LevelGraph(level, alwaysLockBosses: false).Build();
+        graph = new LevelGraph(level, isD2: false).Build();
     }
 
     public override void Execute()

@@ -416,7 +416,7 @@ namespace DescentRandomizer
         /// Edge weight is the stored distance cut to an int, so parts below one unit are dropped.
         /// It throws if the pair was never stored.
         /// </summary>
-        public int this[(int, int) edge]
+        public int this[(int edge1, int edge2) edge]
         {
             get => (int)connectionDistances[(connections[edge.Item1], connections[edge.Item2])];
         }
@@ -524,12 +524,12 @@ namespace DescentRandomizer
 
         internal enum PowerupType : byte
         {
-            ExtraLife, Energy, Shield, Laser, BlueKey, RedKey, YellowKey, UnusedRadar1, UnusedRadar2, UnusedFullMap, Concussion, Concussion4, QuadLaser, Vulcan, Spreadfire, Plasma, Fusion, Proxbomb, Homing, Homing4, SmartMissile, Mega, VulcanAmmo, Cloak, UnusedTurbo, Invulnerability, UnusedHeadlight, UnusedMegawow
+            ExtraLife, Energy, Shield, Laser, BlueKey, RedKey, YellowKey, UnusedRadar1, UnusedRadar2, UnusedFullMap, Concussion, Concussion4, QuadLaser, Vulcan, Spreadfire, Plasma, Fusion, Proxbomb, Homing, Homing4, SmartMissile, Mega, VulcanAmmo, Cloak, UnusedTurbo, Invulnerability, UnusedHeadlight, UnusedMegawow, Quad, IncreaseCapacity, FullMap, ConvertAmmo, AmmoRack, Converter, HeadlightBoost, Headlight, Gauss, Helix, Phoenix, Omega, Flag, PaintingO, Vulcan4, PaintingD, PaintingE
         }
 
         internal enum RobotType : byte
         {
-            MedHulk, MedLifter, Spider, Drone1, Drone2, DrillerCloak, HulkCloak, Supervisor, SecondaryLifter, HeavyDriller, Gopher, Platform1, Platform2, Triangle, SmSpider, FusionHulk, SuperHulk, Boss1, LifterCloak, Driller, SmHulk, AdvLifter, Defense, Boss2
+            MedHulk, MedLifter, Spider, Drone1, Drone2, DrillerCloak, HulkCloak, Supervisor, SecondaryLifter, HeavyDriller, Gopher, Platform1, Platform2, Triangle, SmSpider, FusionHulk, SuperHulk, Boss1, LifterCloak, Driller, SmHulk, AdvLifter, Defense, Boss2, Centurion, Giant, Baboon
         }
     }
 }
