@@ -668,8 +668,8 @@ internal class D1Logic : Logic
         // and is skipped in the loop below.
         var startObj = level.Objects[0];
         // Powerup / robot randomization handling
-        List<LevelGraph.PowerupType> availablePowerups = null;
-        List<LevelGraph.RobotType> availableRobots = null;
+        List<LevelGraph.PowerupType> availablePowerups = ObjectFactory.availablePowerups;
+        List<LevelGraph.RobotType> availableRobots = ObjectFactory.availableRobots;
         if (settings.randomizeObjects || settings.spawnMode == Settings.SpawnPointMode.AddFromAny)
         {
             availablePowerups = ObjectFactory.availablePowerups;
@@ -769,7 +769,7 @@ internal class D1Logic : Logic
                     // copy.
                     level.Objects.Remove(obj);
                 }
-                else
+                else if (settings.spawnMode != Settings.SpawnPointMode.None)
                 {
                     LevelObject newObj = null;
                     // Both flags at once means mixed spawning; about two thirds powerups and one

@@ -16,8 +16,7 @@ namespace DescentRandomizer
     static (int, Fix) powerupUnused = (0, 1);
     /// <summary>
     /// Maps each powerup type to its clip number and size. A type missing from this table makes
-    /// MakePowerup throw KeyNotFoundException. Concussion, Homing, Mega and other types in
-    /// availablePowerups are not listed here.
+    /// MakePowerup throw KeyNotFoundException.
     /// </summary>
     static Dictionary<LevelGraph.PowerupType, (int, Fix)> pupData = new Dictionary<LevelGraph.PowerupType, (int, Fix)>()
     {
@@ -28,6 +27,14 @@ namespace DescentRandomizer
       { LevelGraph.PowerupType.Vulcan, (24, new Fix(196608)) },
       { LevelGraph.PowerupType.Spreadfire, (26, new Fix(196608)) },
       { LevelGraph.PowerupType.Plasma, (25, new Fix(196608)) },
+      { LevelGraph.PowerupType.Concussion, powerupUnused },
+      { LevelGraph.PowerupType.Concussion4, powerupUnused },
+      { LevelGraph.PowerupType.Proxbomb, powerupUnused },
+      { LevelGraph.PowerupType.Homing, powerupUnused },
+      { LevelGraph.PowerupType.Homing4, powerupUnused },
+      { LevelGraph.PowerupType.SmartMissile, powerupUnused },
+      { LevelGraph.PowerupType.Mega, powerupUnused },
+      { LevelGraph.PowerupType.VulcanAmmo, powerupUnused },
       { LevelGraph.PowerupType.Cloak, powerupUnused },
       { LevelGraph.PowerupType.Invulnerability, powerupUnused },
       { LevelGraph.PowerupType.Quad, powerupUnused },
