@@ -301,7 +301,7 @@ internal class D1Logic : Logic
             }
             else
             {
-                bossRooms = graph.rooms;
+                bossRooms = graph.rooms.ToList();
             }
             List<(Room, (List<Room>, List<Connection>))> candidateDoorPairs = new();
             foreach (Room room in bossRooms.ToList())
@@ -725,7 +725,7 @@ internal class D1Logic : Logic
                     else if (obj.Type == ObjectType.Robot)
                     {
                         // Bosses are left as they are here; they are only taken off the list.
-                        if (graph.bosses.Contains(obj))
+                        if (obj.SubtypeID == (byte)LevelGraph.RobotType.Boss1 || obj.SubtypeID == (byte)LevelGraph.RobotType.Boss2)
                         {
                             graph.bosses.Remove(obj);
                         }
