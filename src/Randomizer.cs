@@ -69,10 +69,10 @@ namespace DescentRandomizer
             else if (lowerInput.EndsWith(".rl2"))
                 isD2 = true;
 
-            // Both slices assume a four-character extension such as ".rdl" or ".hog", and the
-            // input one is taken from the lower-cased path, so the mission name derived from it is
-            // lower case.
-            string inputWithoutExtension = lowerInput[..^4]; // Delete last 4 characters (the extension)
+            // Both slices assume a four-character extension such as ".rdl" or ".hog". The input one
+            // keeps the path's case, so that a mission beside it is found on a case-sensitive file
+            // system.
+            string inputWithoutExtension = settings.input[..^4]; // Delete last 4 characters (the extension)
             string saveFileWithoutExstension = settings.saveFile[..^4]; // Delete last 4 characters (the extension)
             ILevel? level = null;
 
