@@ -667,7 +667,8 @@ internal class D1Logic : Logic
         // The first object is taken as the player start; it is read before new objects are added
         // and is skipped in the loop below.
         var startObj = level.Objects[0];
-        // Powerup / robot randomization handling
+        // Powerup / robot randomization handling; the spawn modes that pick no list (None, Remove)
+        // leave random drops the full lists
         List<LevelGraph.PowerupType> availablePowerups = ObjectFactory.availablePowerups;
         List<LevelGraph.RobotType> availableRobots = ObjectFactory.availableRobots;
         if (settings.randomizeObjects || settings.spawnMode == Settings.SpawnPointMode.AddFromAny)
