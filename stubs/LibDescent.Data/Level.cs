@@ -85,7 +85,10 @@ namespace LibDescent.Data
             int vertexCount = reader.ReadInt16();
             int segmentCount = reader.ReadInt16();
             for (int i = 0; i < vertexCount; i++)
-                vertices.Add(new(new Fix(reader.ReadInt32()), new Fix(reader.ReadInt32()), new Fix(reader.ReadInt32())));
+            {
+                var position = FixVector.Read(reader);
+                vertices.Add(new(position.X, position.Y, position.Z));
+            }
             for (int i = 0; i < segmentCount; i++)
                 Segments.Add(ReadSegment(reader));
 
@@ -109,14 +112,13 @@ namespace LibDescent.Data
             reader.BaseStream.Position = SectionOffset(Section.Objects);
             for (int i = 0; i < SectionCount(Section.Objects); i++)
                 Objects.Add(LevelObject.Read(reader, gameVersion));
-            foreach (byte[] record in ReadSection(data, Section.Walls, Wall.RecordSize))
+            foreach (byte[] record in SectionData(data, Section.Walls, Wall.RecordSize).Chunk(Wall.RecordSize))
                 walls.Add(new Wall(record));
-            doors = ReadSection(data, Section.Doors, 16).SelectMany(record => record).ToArray();
-            foreach (byte[] record in ReadSection(data, Section.Triggers, D1Trigger.RecordSize))
+            doors = SectionData(data, Section.Doors, 16);
+            foreach (byte[] record in SectionData(data, Section.Triggers, D1Trigger.RecordSize).Chunk(D1Trigger.RecordSize))
                 Triggers.Add(new D1Trigger(record));
-            var reactor = ReadSection(data, Section.Reactor, 42);
-            reactorTriggers = reactor.SelectMany(record => record).ToArray();
-            matcens = ReadSection(data, Section.Matcens, 16).SelectMany(record => record).ToArray();
+            reactorTriggers = SectionData(data, Section.Reactor, 42);
+            matcens = SectionData(data, Section.Matcens, 16);
 
             foreach (var segment in Segments)
             {
@@ -139,22 +141,20 @@ namespace LibDescent.Data
             }
             foreach (D1Trigger trigger in Triggers)
                 trigger.Targets.AddRange(ReadTargets(trigger.Record.AsSpan(12)));
-            if (reactor.Count > 0)
-                ReactorTriggerTargets.AddRange(ReadTargets(reactor[0]));
+            if (reactorTriggers.Length > 0)
+                ReactorTriggerTargets.AddRange(ReadTargets(reactorTriggers));
         }
 
         private int SectionOffset(Section section) => BinaryPrimitives.ReadInt32LittleEndian(fileInfo.AsSpan(sectionFields[(int)section]));
         private int SectionCount(Section section) => BinaryPrimitives.ReadInt32LittleEndian(fileInfo.AsSpan(sectionFields[(int)section] + 4));
 
-        private List<byte[]> ReadSection(byte[] data, Section section, int recordSize)
+        /// <summary>
+        /// The bytes of a section's records, none where its offset is -1.
+        /// </summary>
+        private byte[] SectionData(byte[] data, Section section, int recordSize)
         {
-            List<byte[]> records = [];
             int offset = SectionOffset(section);
-            if (offset < 0)
-                return records;
-            for (int i = 0; i < SectionCount(section); i++)
-                records.Add(data[(offset + i * recordSize)..(offset + (i + 1) * recordSize)]);
-            return records;
+            return offset < 0 ? [] : data[offset..(offset + SectionCount(section) * recordSize)];
         }
 
         /// <summary>
