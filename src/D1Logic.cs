@@ -736,8 +736,8 @@ internal class D1Logic : Logic
                         }
                     }
                 }
-                // Randomize drops
-                if (obj.Type == ObjectType.Robot && settings.randomDrops)
+                // Randomize drops; a robot that carries a key keeps it
+                if (obj.Type == ObjectType.Robot && settings.randomDrops && !keyObjects.Values.Any(keyList => keyList.Contains(obj)))
                 {
                     obj.ContainsType = new List<ObjectType>
                     {

@@ -267,13 +267,15 @@ public class RandomizerTests : IDisposable
     }
 
     [Fact]
-    public void RandomDropsGiveRobotsNewContentsInEverySpawnMode()
+    public void RandomDropsGiveRobotsNewContentsInEverySpawnModeButLeaveKeys()
     {
-        var (before, after) = Randomize(Levels.Row(), options: s => s with { randomDrops = true, spawnMode = Settings.SpawnPointMode.None });
+        var level = Levels.Row().Object(Levels.Robot, 0, 12, Levels.Powerup, Levels.RedKey, 1);
+        var (before, after) = Randomize(level, options: s => s with { randomDrops = true, spawnMode = Settings.SpawnPointMode.None });
 
         var robots = new[] { 3, 8 }.Select(i => (before: before.Objects[i], after: after.Objects[i])).ToList();
         Assert.Contains(robots, robot => (robot.before.ContainsType, robot.before.ContainsId) != (robot.after.ContainsType, robot.after.ContainsId));
         Assert.All(robots, robot => Assert.True(robot.after.ContainsType == ObjectType.None || robot.after.ContainsCount is >= 1 and <= 5));
+        Assert.Equal((ObjectType.Powerup, Levels.RedKey, (byte)1), (after.Objects[10].ContainsType, after.Objects[10].ContainsId, after.Objects[10].ContainsCount));
     }
 
     [Theory]
