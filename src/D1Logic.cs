@@ -816,9 +816,7 @@ internal class D1Logic : Logic
         // Store critical connections for later debugging
         if (settings.debug)
         {
-            // criticalConnections is null if no reactor or boss path was picked, and this would
-            // then throw.
-            foreach (var conn in criticalConnections)
+            foreach (var conn in criticalConnections ?? [])
             {
                 debugCriticalSides.Add(conn.side);
             }

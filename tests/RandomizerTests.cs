@@ -367,6 +367,19 @@ public class RandomizerTests : IDisposable
         Assert.Contains((byte)10, clips);
         Assert.Contains((byte)22, clips);
         Assert.All(clips, clip => Assert.True(clip is 10 or 22));
+
+        // With the reactor too far from the exit door to be placed, no path is chosen: every door
+        // gets the clip of a door off the path.
+        var row = new LevelBuilder("far");
+        for (int z = 0; z < 112; z++)
+            row.Cube(0, 0, z);
+        row.Door(1, 0, flags: Levels.Locked).Trigger(1, 0, Levels.ExitTrigger).Door(100, 101).Door(105, 106)
+            .Object(Levels.Player, 0, 102).Object(Levels.Powerup, Levels.Energy, 103).Object(Levels.Powerup, Levels.Shield, 104)
+            .Object(Levels.Reactor, 0, 107).Object(Levels.Robot, 0, 108).Object(Levels.Powerup, Levels.Energy, 110);
+        row.ReactorTargets.AddRange([(1, row.SideTo(1, 0)), (0, row.SideTo(0, 1))]);
+        (_, after) = Randomize(row, options: s => s with { debug = true });
+        Assert.All(after.Segments.SelectMany(segment => segment.Sides).Where(side => side.Wall?.Type == WallType.Door), side => Assert.Equal(22, side.Wall.DoorClipNumber));
+        Assert.NotEqual(Texture(0), Texture(111));
     }
 
     [Fact]
