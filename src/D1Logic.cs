@@ -704,20 +704,20 @@ internal class D1Logic : Logic
         {
             if (obj.Type == ObjectType.Powerup || obj.Type == ObjectType.Robot)
             {
+                // Key objects keep their type and contents so every key colour stays in the level.
+                bool wasKey = false;
+                foreach (var item in keyObjects)
+                {
+                    if (item.Value.Contains(obj))
+                    {
+                        wasKey = true;
+                        break;
+                    }
+                }
+                if (wasKey) continue;
                 // Randomize the subtypes of powerups / robots
                 if (settings.randomizeObjects)
                 {
-                    // Key objects keep their type so every key colour stays in the level.
-                    bool wasKey = false;
-                    foreach (var item in keyObjects)
-                    {
-                        if (item.Value.Contains(obj))
-                        {
-                            wasKey = true;
-                            break;
-                        }
-                    }
-                    if (wasKey) continue;
                     if (obj.Type == ObjectType.Powerup)
                     {
                         obj.SubtypeID = (byte)availablePowerups.ChooseRandom(random);
@@ -736,8 +736,8 @@ internal class D1Logic : Logic
                         }
                     }
                 }
-                // Randomize drops; a robot that carries a key keeps it
-                if (obj.Type == ObjectType.Robot && settings.randomDrops && !keyObjects.Values.Any(keyList => keyList.Contains(obj)))
+                // Randomize drops
+                if (obj.Type == ObjectType.Robot && settings.randomDrops)
                 {
                     obj.ContainsType = new List<ObjectType>
                     {
