@@ -73,7 +73,7 @@ namespace DescentRandomizer
                 var length = segment.Length;
                 var height = segment.Height;
 
-                var noObjRight = IsSideOpen(segment.GetSide(SegSide.Right)) && segment.GetSide(SegSide.Right).ConnectedSegment != null;
+                var noObjRight = IsSideOpen(segment.GetSide(SegSide.Left)) && segment.GetSide(SegSide.Right).ConnectedSegment != null;
                 var noObjTop = (segment.GetSide(SegSide.Back).ConnectedSegment != null && segment.GetSide(SegSide.Front).ConnectedSegment != null);
                 var noObjFront = (segment.GetSide(SegSide.Top).ConnectedSegment != null && segment.GetSide(SegSide.Bottom).ConnectedSegment != null);
 

@@ -59,6 +59,15 @@ public class RuleTests
 
         var boss = new LevelGraph(Load(Levels.Boss()), false).Build();
         Assert.Same(boss.FindRoom(30), Assert.Single(boss.bossRooms));
+
+        // A block two segments wide is too narrow for a boss, though each segment has a neighbour
+        // on one side.
+        var narrow = new LevelBuilder("narrow");
+        for (int x = 0; x < 2; x++)
+            for (int y = 0; y < 3; y++)
+                for (int z = 0; z < 4; z++)
+                    narrow.Cube(x, y, z);
+        Assert.Empty(new LevelGraph(Load(narrow.Object(Levels.Player, 0, 0)), false).Build().bossRooms);
     }
 
     [Fact]
