@@ -500,6 +500,7 @@ namespace DescentRandomizer
                     .Where(conns => conns.conn2.lock_ != Room.LockType.Wall)
                     .Where(conns => conns.conns.conn != conns.conn2)
                     .Select(conns2 => (connections.IndexOf(conns2.conns.conn), connections.IndexOf(conns2.conn2)))
+                    .Where(conns => conns.Item2 != -1)
             .Concat(connections.Select(conn =>
                 (conn, backside: conn.side.GetJoinedSide()))
             .Select(conns => (conns.conn, backconn: FindConnection(conns.backside)))

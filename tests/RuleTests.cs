@@ -68,6 +68,14 @@ public class RuleTests
                 for (int z = 0; z < 4; z++)
                     narrow.Cube(x, y, z);
         Assert.Empty(new LevelGraph(Load(narrow.Object(Levels.Player, 0, 0)), false).Build().bossRooms);
+
+        // A loop of four segments with a door inside it, and a door out: the inner door's
+        // connections are dropped, and the edges keep only the way out and back.
+        var loop = new LevelBuilder("loop");
+        int[] s = [loop.Cube(0, 0, 0), loop.Cube(1, 0, 0), loop.Cube(1, 0, 1), loop.Cube(0, 0, 1), loop.Cube(0, 0, -1)];
+        var looped = new LevelGraph(Load(loop.Door(s[0], s[3]).Door(s[0], s[4]).Object(Levels.Player, 0, s[0])), false).Build();
+        Assert.Equal(2, looped.connections.Count);
+        Assert.Equal([(0, 1), (1, 0)], looped.GetAllEdges().Order());
     }
 
     [Fact]
