@@ -299,7 +299,7 @@ namespace DescentRandomizer
                 Predicate<Wall> match;
                 if (!isD2)
                 {
-                    match = (Wall wall) => ((D1Trigger)wall.Trigger).Type.HasFlag(TriggerType.DoorTrigger);
+                    match = (Wall wall) => ((D1Trigger)wall.Trigger).Flags.HasFlag(D1TriggerFlags.DoorTrigger);
                 }
                 else
                 {

@@ -65,13 +65,11 @@ namespace LibDescent.Data
     [Flags]
     public enum D1TriggerFlags : ushort
     {
+        DoorTrigger = 0x001,
         ExitTrigger = 0x008,
         SecretExitTrigger = 0x100,
     }
 
-    /// <summary>
-    /// A Descent 1 trigger's type carries the same bits as its flags.
-    /// </summary>
     [Flags]
     public enum TriggerType : ushort
     {

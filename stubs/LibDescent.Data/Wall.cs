@@ -61,7 +61,6 @@ namespace LibDescent.Data
         public List<Wall> ConnectedWalls { get; } = [];
         public List<Side> Targets { get; } = [];
         public D1TriggerFlags Flags => (D1TriggerFlags)BinaryPrimitives.ReadUInt16LittleEndian(Record.AsSpan(1));
-        public TriggerType Type => (TriggerType)Flags;
     }
 
     /// <summary>
