@@ -321,7 +321,7 @@ namespace DescentRandomizer
         {
           return false;
         }
-        else if (testNotReached.Contains(objSeg))
+        else if (testNotReached.Contains(objSeg) && !walledSegments.Contains(objSeg))
         {
           walledSegments.Add(objSeg);
         }
