@@ -292,8 +292,8 @@ namespace DescentRandomizer
                     }
 
                 }
-                // Every trigger sets doorRoom, even when none of its walls is a door trigger, so
-                // the targeted connections can get a null key.
+                // Only a door trigger gives the connections it targets a key; other triggers leave
+                // their targets' keys as they are.
                 var walls = trigger.ConnectedWalls;
                 var targets = trigger.Targets;
                 Predicate<Wall> match;
@@ -313,7 +313,7 @@ namespace DescentRandomizer
                 }
                 foreach (var conn in connections)
                 {
-                    if (targets.Contains(conn.side))
+                    if (doorRoom != null && targets.Contains(conn.side))
                     {
                         // The key of a connection is the room that holds the door trigger that
                         // opens it, not a key item.
