@@ -370,6 +370,7 @@ internal class D1Logic : Logic
             bool success = false;
             foreach (var reactor in remainingReactors)
             {
+                success = false;
                 remainingRooms.Shuffle(random);
                 foreach (var room in remainingRooms)
                 {
