@@ -488,8 +488,7 @@ namespace DescentRandomizer
         }
 
         /// <summary>
-        /// Gives the same edge set as GetAdjacentVerticesAndEdges. A locked door is also passable
-        /// here if the joined side has a key room.
+        /// Gives the same edge set as GetAdjacentVerticesAndEdges.
         /// </summary>
         public IEnumerable<(int, int)> GetAllEdges()
         {
@@ -504,7 +503,7 @@ namespace DescentRandomizer
             .Concat(connections.Select(conn =>
                 (conn, backside: conn.side.GetJoinedSide()))
             .Select(conns => (conns.conn, backconn: FindConnection(conns.backside)))
-            .Where(conns => conns.conn.lock_ != Room.LockType.Locked || conns.conn.key != null || conns.backconn.key != null)
+            .Where(conns => conns.conn.lock_ != Room.LockType.Locked || conns.conn.key != null)
             .Select(conns => (conns, backid: connections.IndexOf(conns.backconn)))
             .Where(conns => conns.backid != -1)
             .Select(conns2 => (connections.IndexOf(conns2.conns.conn), conns2.backid)))
