@@ -295,7 +295,8 @@ internal class D1Logic : Logic
         {
             Randomizer.Log(level.LevelName + ": Detected boss level");
             List<Room> bossRooms;
-            if (graph.bossRooms.Count > 0)
+            // Boss rooms are used only when one of them has a spot to put a boss at.
+            if (graph.bossRooms.Any(room => room.objectPositions.Count > 0))
             {
                 bossRooms = graph.bossRooms;
             }

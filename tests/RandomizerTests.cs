@@ -254,6 +254,10 @@ public class RandomizerTests : IDisposable
         row.Trigger(5, 13, Levels.DoorTrigger, (7, row.SideTo(7, 15)));
         var (before, small) = Randomize(row);
         Assert.Contains(small.Objects[10].Position, before.Objects.Select(obj => obj.Position));
+
+        // So too when the boss room holds no spot for the boss.
+        var (emptyBefore, empty) = Randomize(Levels.Boss());
+        Assert.Contains(empty.Objects[10].Position, emptyBefore.Objects.Select(obj => obj.Position));
     }
 
     [Fact]
