@@ -60,18 +60,17 @@ internal class D1Logic : Logic
                 powerupKeyID = (sbyte)obj.ContainsId;
             }
 
-            // 4: Blue, 5: Red, 6: Yellow
             if (powerupKeyID >= 0)
             {
-                if (powerupKeyID == 4)
+                if (powerupKeyID == (sbyte)LevelGraph.PowerupType.BlueKey)
                 {
                     AddKeyObject(Room.LockType.Blue, obj);
                 }
-                else if (powerupKeyID == 5)
+                else if (powerupKeyID == (sbyte)LevelGraph.PowerupType.RedKey)
                 {
                     AddKeyObject(Room.LockType.Red, obj);
                 }
-                else if (powerupKeyID == 6)
+                else if (powerupKeyID == (sbyte)LevelGraph.PowerupType.YellowKey)
                 {
                     AddKeyObject(Room.LockType.Yellow, obj);
                 }
@@ -312,9 +311,9 @@ internal class D1Logic : Logic
                 {
                     (FixVector, short) obj = (doorConn.side.Center, (short)level.Segments.IndexOf(doorConn.side.Segment));
                     var candidatePairs = GetDistancesToExitPoints(obj);
-                    // 1700 is the path length limit for a usable boss approach; a room with no
-                    // door inside that limit is dropped from the boss room list.
-                    foreach (var pair in candidatePairs.Where(path => path.Item1 < 1700).ToList())
+                    // MAX_EXIT_DISTANCE is the path length limit for a usable boss approach; a room
+                    // with no door inside that limit is dropped from the boss room list.
+                    foreach (var pair in candidatePairs.Where(path => path.Item1 < MAX_EXIT_DISTANCE).ToList())
                     {
                         finalCandidatePairs.Add((room, pair.Item2));
                     }
@@ -333,9 +332,9 @@ internal class D1Logic : Logic
             foreach (int i in Enumerable.Range(0, graph.bosses.Count()))
             {
                 LevelObject boss = graph.bosses[i];
-                // Up to 100 random tries find a boss room with a free position; if none turns up,
-                // that boss stays where it was.
-                for (int x = 0; x < 100; x++)
+                // Up to ATTEMPTS random tries find a boss room with a free position; if none turns
+                // up, that boss stays where it was.
+                for (int x = 0; x < ATTEMPTS; x++)
                 {
                     Room room = bossRooms.ChooseRandom(random);
                     if (room.objectPositions.Count > 0)
@@ -401,7 +400,7 @@ internal class D1Logic : Logic
                         // them for a reactor.
                         if (vanilla.Contains(pos) || CheckReactorPos(room, pos))
                         {
-                            var paths = GetDistancesToExitPoints(pos).Where(pair => pair.Item1 <= 1700);
+                            var paths = GetDistancesToExitPoints(pos).Where(pair => pair.Item1 <= MAX_EXIT_DISTANCE);
                             if (paths.Count() != 0)
                             {
                                 success = true;
