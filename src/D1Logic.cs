@@ -309,8 +309,8 @@ internal class D1Logic : Logic
                 var finalCandidatePairs = new List<(Room, (List<Room>, List<Connection>))>();
                 foreach (var doorConn in room.connections)
                 {
-                    (FixVector, short) obj = (doorConn.side.Center, (short)level.Segments.IndexOf(doorConn.side.Segment));
-                    var candidatePairs = GetDistancesToExitPoints(obj);
+                    (FixVector, short) doorPosition = (doorConn.side.Center, (short)level.Segments.IndexOf(doorConn.side.Segment));
+                    var candidatePairs = GetDistancesToExitPoints(doorPosition);
                     // MAX_EXIT_DISTANCE is the path length limit for a usable boss approach; a room
                     // with no door inside that limit is dropped from the boss room list.
                     foreach (var pair in candidatePairs.Where(path => path.Item1 < MAX_EXIT_DISTANCE).ToList())
@@ -322,9 +322,9 @@ internal class D1Logic : Logic
                 {
                     bossRooms.Remove(room);
                 }
-                foreach (var boss in finalCandidatePairs)
+                foreach (var candidatePair in finalCandidatePairs)
                 {
-                    candidateDoorPairs.Add(boss);
+                    candidateDoorPairs.Add(candidatePair);
                 }
             }
             graph.bosses.Shuffle(random);

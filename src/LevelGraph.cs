@@ -61,7 +61,7 @@ namespace DescentRandomizer
             List<int> nextSegments = [];
             List<int> nextRoomSegments = [];
             List<int> nextWalls = [];
-            HashSet<Room> ConnectionCountDoubleChecker = [];
+            HashSet<Room> roomsWithOneBossSegment = [];
             // Stops early when no queue holds an unused segment, so segments unreachable from the
             // start get no room and objects in them are skipped later.
             while (used.Count < allSegments.Count)
@@ -73,22 +73,22 @@ namespace DescentRandomizer
                 var length = segment.Length;
                 var height = segment.Height;
 
-                var noObjRight = IsSideOpen(segment.GetSide(SegSide.Left)) && segment.GetSide(SegSide.Right).ConnectedSegment != null;
-                var noObjTop = (segment.GetSide(SegSide.Back).ConnectedSegment != null && segment.GetSide(SegSide.Front).ConnectedSegment != null);
-                var noObjFront = (segment.GetSide(SegSide.Top).ConnectedSegment != null && segment.GetSide(SegSide.Bottom).ConnectedSegment != null);
+                var openLeftRight = IsSideOpen(segment.GetSide(SegSide.Left)) && segment.GetSide(SegSide.Right).ConnectedSegment != null;
+                var openBackFront = (segment.GetSide(SegSide.Back).ConnectedSegment != null && segment.GetSide(SegSide.Front).ConnectedSegment != null);
+                var openTopBottom = (segment.GetSide(SegSide.Top).ConnectedSegment != null && segment.GetSide(SegSide.Bottom).ConnectedSegment != null);
 
 
                 // The test must pass for two segments of the same room before the room counts as a
-                // boss room. The first hit is only remembered in ConnectionCountDoubleChecker.
-                if ((!bossRooms.Contains(currentRoom)) && (width >= BOSS_WIDTH || noObjRight) && (length >= BOSS_WIDTH || noObjTop) && (height >= BOSS_WIDTH || noObjFront))
+                // boss room. The first hit is only remembered in roomsWithOneBossSegment.
+                if ((!bossRooms.Contains(currentRoom)) && (width >= BOSS_WIDTH || openLeftRight) && (length >= BOSS_WIDTH || openBackFront) && (height >= BOSS_WIDTH || openTopBottom))
                 {
-                    if (ConnectionCountDoubleChecker.Contains(currentRoom))
+                    if (roomsWithOneBossSegment.Contains(currentRoom))
                     {
                         bossRooms.Add(currentRoom);
                     }
                     else
                     {
-                        ConnectionCountDoubleChecker.Add(currentRoom);
+                        roomsWithOneBossSegment.Add(currentRoom);
                     }
                 }
 
@@ -232,12 +232,12 @@ namespace DescentRandomizer
 
                                 // Adds the distance from each segment centre to its door side to
                                 // the in-room path, so the cost runs door to door.
-                                double dist = (side1.Center - seg1.Center).Mag() + (side2.Center - seg2.Center).Mag();
-                                var dist2 = room.PathDistanceBetweenSegments(seg1, seg2);
-                                connectionDistances[(conn1, conn2)] = dist2 + dist;
+                                double sideDistance = (side1.Center - seg1.Center).Mag() + (side2.Center - seg2.Center).Mag();
+                                var pathDistance = room.PathDistanceBetweenSegments(seg1, seg2);
+                                connectionDistances[(conn1, conn2)] = pathDistance + sideDistance;
                                 // Includes the pair of a connection with itself, at the cost of
                                 // twice its centre-to-side distance.
-                                room.connectionDistances[(conn1, conn2)] = dist2 + dist;
+                                room.connectionDistances[(conn1, conn2)] = pathDistance + sideDistance;
                             }
                         }
                     }

@@ -75,7 +75,7 @@ namespace DescentRandomizer
       }
 
       List<(double, (List<Room>, List<Connection>))> ret = [];
-      foreach (var ((conn, wall), (startConn, path)) in paths)
+      foreach (var ((conn, wall), (pathDistance, path)) in paths)
       {
         // An empty path means the exit can't be reached through this connection, so it gets no
         // entry.
@@ -96,9 +96,9 @@ namespace DescentRandomizer
             rooms.Add(c.start);
           }
         }
-        // The first tuple value from PathBetweenConnections is used as the distance between
-        // connections and is added to the cost of leaving the start room.
-        double totalDist = startConn + partialDistance[conn];
+        // The distance between connections from PathBetweenConnections is added to the cost of
+        // leaving the start room.
+        double totalDist = pathDistance + partialDistance[conn];
         ret.Add((totalDist, (rooms, conns)));
       }
 
@@ -200,15 +200,15 @@ namespace DescentRandomizer
         return false;
       }
 
-      IEnumerable<Connection> hasWallNonlock = room.connections.Where(conn => conn.lock_ != Room.LockType.Wall);
-      if (hasWallNonlock.Count() == 0)
+      IEnumerable<Connection> nonWallConnections = room.connections.Where(conn => conn.lock_ != Room.LockType.Wall);
+      if (nonWallConnections.Count() == 0)
       {
         return false;
       }
 
       // The loop only inspects connections until the first one that is usable. It rejects the room
       // only when a connection is locked from the inside with no key on either side.
-      foreach (Connection conn in hasWallNonlock)
+      foreach (Connection conn in nonWallConnections)
       {
         if (conn.lock_ == Room.LockType.Locked && conn.key != null)
         {
@@ -233,12 +233,12 @@ namespace DescentRandomizer
 
       // A dead-end room with one exit, one free spot and no trigger on the entrance is accepted at
       // once, skipping the proximity tests.
-      if (hasWallNonlock.Count() == 1 && room.objectPositions.Count == 1 && hasWallNonlock.First().side.GetJoinedSide().Wall.Trigger == null)
+      if (nonWallConnections.Count() == 1 && room.objectPositions.Count == 1 && nonWallConnections.First().side.GetJoinedSide().Wall.Trigger == null)
       {
         return true;
       }
 
-      if (hasWallNonlock.Any(conn => conn.side.Segment == level.Segments[position.Item2]))
+      if (nonWallConnections.Any(conn => conn.side.Segment == level.Segments[position.Item2]))
       {
         return false;
       }
