@@ -4,7 +4,7 @@ namespace DescentRandomizer;
 
 internal class D1Logic : Logic
 {
-    private D1Level level { get { return (D1Level)base.level; } set { base.level = value; } }
+    private new D1Level level { get { return (D1Level)base.level; } set { base.level = value; } }
 
     public D1Logic(Settings settings, D1Level level) : base(settings, level)
     {
@@ -134,20 +134,18 @@ internal class D1Logic : Logic
                     }
                     continue;
                 }
-                Room.LockType lock1 = conn.lock_;
-                Room.LockType lock2 = oppConn.lock_;
                 // LockType values are ordered so the larger of the two sides wins; a pair with one
                 // keyed side and one open side becomes keyed on both, keeping the two halves of a
                 // door consistent.
-                Room.LockType lock3 = (Room.LockType)Math.Max((byte)lock1, (byte)lock2);
+                Room.LockType doorLock = (Room.LockType)Math.Max((byte)conn.lock_, (byte)oppConn.lock_);
                 // A door that is locked on either side keeps its own key flags here, because
                 // Locked is not a colour that can be written into the wall's key field.
-                if (lock3 != Room.LockType.Locked)
+                if (doorLock != Room.LockType.Locked)
                 {
-                    wall.Keys = lock3.AsWallKey();
-                    oppConn.side.Wall.Keys = lock3.AsWallKey();
-                    conn.lock_ = lock3;
-                    oppConn.lock_ = lock3;
+                    wall.Keys = doorLock.AsWallKey();
+                    oppConn.side.Wall.Keys = doorLock.AsWallKey();
+                    conn.lock_ = doorLock;
+                    oppConn.lock_ = doorLock;
                 }
                 if ((conn.start.connections.Count > 1 || conn.start.objectPositions.Count > 0) && (conn.end.connections.Count > 1 || conn.end.objectPositions.Count > 0))
                 {
@@ -329,9 +327,8 @@ internal class D1Logic : Logic
             }
             graph.bosses.Shuffle(random);
             // Place bosses in the level
-            foreach (int i in Enumerable.Range(0, graph.bosses.Count()))
+            foreach (LevelObject boss in graph.bosses)
             {
-                LevelObject boss = graph.bosses[i];
                 // Up to ATTEMPTS random tries find a boss room with a free position; if none turns
                 // up, that boss stays where it was.
                 for (int x = 0; x < ATTEMPTS; x++)
@@ -374,8 +371,7 @@ internal class D1Logic : Logic
                 remainingRooms.Shuffle(random);
                 foreach (var room in remainingRooms)
                 {
-                    var v = room.objectPositions;
-                    if (v.Count == 0)
+                    if (room.objectPositions.Count == 0)
                     {
                         continue;
                     }
@@ -435,10 +431,9 @@ internal class D1Logic : Logic
 
         graph.rooms.Shuffle(random);
         Func<Connection, bool> connPredicate = conn => conn.lock_ != Room.LockType.Wall && graph.connections.Contains(conn);
-        Predicate<Connection> connPredicatePredicate = conn => connPredicate(conn);
         // The start room needs at least two object positions and must reach the goal through open
         // connections; a one-room level skips this and starts in its only room.
-        List<Room> candidateRooms = graph.rooms.Where(room => room.objectPositions.Count >= 2 && room != goalRoom).Where(room => room.connections.FindAll(connPredicatePredicate).Count > 0
+        List<Room> candidateRooms = graph.rooms.Where(room => room.objectPositions.Count >= 2 && room != goalRoom).Where(room => room.connections.FindAll(conn => connPredicate(conn)).Count > 0
             && graph.PathBetweenConnections(room.connections.First(connPredicate), goalRoom.connections.First(connPredicate)).Item2.Count > 0).ToList();
         Room playerRoom = null;
         if (graph.rooms.Count == 1)
@@ -486,7 +481,7 @@ internal class D1Logic : Logic
         HashSet<Room> usedRooms = new();
         keys.Shuffle(random);
         Room currentRoom = playerRoom;
-        Randomizer.Log($"{level.LevelName}: Found {keys.Count()} keys");
+        Randomizer.Log($"{level.LevelName}: Found {keys.Count} keys");
         // Each pass floods from currentRoom through doors whose colour is already collected, then
         // hides the next key somewhere inside the area reached so far; this keeps every key
         // reachable in order.

@@ -73,7 +73,7 @@ namespace DescentRandomizer
             // keeps the path's case, so that a mission beside it is found on a case-sensitive file
             // system.
             string inputWithoutExtension = settings.input[..^4]; // Delete last 4 characters (the extension)
-            string saveFileWithoutExstension = settings.saveFile[..^4]; // Delete last 4 characters (the extension)
+            string saveFileWithoutExtension = settings.saveFile[..^4]; // Delete last 4 characters (the extension)
             ILevel? level = null;
 
             if (singleLevel)
