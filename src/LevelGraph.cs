@@ -121,17 +121,14 @@ namespace DescentRandomizer
                                     lockType = Room.LockType.Locked;
                                 }
                                 else if (side.Wall.Keys.HasFlag(WallKeyFlags.Red))
-
                                 {
                                     lockType = Room.LockType.Red;
                                 }
                                 else if (side.Wall.Keys.HasFlag(WallKeyFlags.Yellow))
-
                                 {
                                     lockType = Room.LockType.Yellow;
                                 }
                                 else if (side.Wall.Keys.HasFlag(WallKeyFlags.Blue))
-
                                 {
                                     lockType = Room.LockType.Blue;
                                 }

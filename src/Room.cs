@@ -1,4 +1,3 @@
-using System.Collections.Frozen;
 using MoreStructures;
 using MoreStructures.Graphs;
 using MoreStructures.Graphs.ShortestDistance;
